@@ -106,6 +106,21 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
+    public void InstallCreatesShortcut()
+    {
+        Directory.CreateDirectory(startup);
+        string link = Path.Combine(startup, "Program.lnk");
+
+        (int code, string text) = Run("-install");
+
+        Assert.Equal(1, code);
+        Assert.Contains("Shortcut created at", text);
+        string[] lines = File.ReadAllLines(link);
+        Assert.EndsWith("Program.exe", lines.Single(l => l.StartsWith("TargetPath=")));
+        Assert.Contains("WindowStyle=7", lines);
+    }
+
+    [Fact]
     public void UninstallDeletesShortcutEvenWhenAlreadyGone()
     {
         Directory.CreateDirectory(startup);
