@@ -18,10 +18,9 @@ public class Program
     public static          string   linkFile  = Path.Combine(startPath, Path.GetFileNameWithoutExtension(exeFile) + ".lnk");
 
     /// <summary>
-    /// Evaluated during type initialization, before Main runs; if the assets folder is missing, the
-    /// type initializer throws and no mode works, including -install and -uninstall.
+    /// Read only by a scan, so -install and -uninstall work when the assets folder is missing.
     /// </summary>
-    public static FileInfo[] fileInfos = new DirectoryInfo(assetsPath).GetFiles();
+    public static FileInfo[] fileInfos;
 
     public static int Main()
     {
@@ -33,9 +32,9 @@ public class Program
 
         // Exactly one argument is accepted, compared without case; any other argument or count
         // shows usage.
-        if (exeParams.Length == 2 && (exeParams[1].ToUpper() == "-INSTALL"))
+        if (exeParams.Length == 2 && (exeParams[1].ToUpperInvariant() == "-INSTALL"))
             return CreateShortcut();
-        else if (exeParams.Length == 2 && (exeParams[1].ToUpper() == "-UNINSTALL"))
+        else if (exeParams.Length == 2 && (exeParams[1].ToUpperInvariant() == "-UNINSTALL"))
             return DeleteShortcut();
         else if (exeParams.Length >= 2)
             return ShowUsage();
@@ -43,14 +42,18 @@ public class Program
         {
             Console.WriteLine(" Scanning for horizontal background image files...");
 
+            fileInfos = new DirectoryInfo(assetsPath).GetFiles();
+
             if (!Directory.Exists(outputPath))
                 Directory.CreateDirectory(outputPath);
 
             for (int i = 0; i < fileInfos.Length; i++)
             {
+                Image image = null;
+
                 try
                 {
-                    Image image = Image.FromFile(fileInfos[i].FullName);
+                    image = Image.FromFile(fileInfos[i].FullName);
                     string displayProps = image.Width + "x" + image.Height + " " + new ImageFormatConverter().ConvertToString(image.RawFormat);
 
                     // Requires at least 1920x1080 and strictly wider than tall, so square images
@@ -82,17 +85,23 @@ public class Program
 
                         Console.WriteLine(" ! Skipped " + displayProps + " image, which is not a horizontal backgroumd image");
                     }
-
-                    // Reached only when no exception occurs; Image.FromFile holds the file open
-                    // until disposal.
-                    image.Dispose();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Any failure inside the try, including copy or hash errors, is counted and
-                    // reported as a non-image.
+                    // A file that Image.FromFile cannot load is a non-image; a later failure, such
+                    // as a copy or hash error, is reported with its cause.
                     totalSkipped++;
-                    Console.WriteLine(" ! Skipped a file that was not an image");
+
+                    if (image == null)
+                        Console.WriteLine(" ! Skipped a file that was not an image");
+                    else
+                        Console.WriteLine(" ! Skipped an image that could not be extracted: " + e.Message);
+                }
+                finally
+                {
+                    // Image.FromFile holds the file open until disposal.
+                    if (image != null)
+                        image.Dispose();
                 }
             }
 
@@ -149,7 +158,17 @@ public class Program
         SHA256     hasher = SHA256.Create();
         FileStream stream = fileInfo.OpenRead();
 
-        byte[] bytes = hasher.ComputeHash(stream);
+        byte[] bytes;
+
+        try
+        {
+            bytes = hasher.ComputeHash(stream);
+        }
+        finally
+        {
+            stream.Dispose();
+            hasher.Dispose();
+        }
 
         string result = "";
 
@@ -157,9 +176,6 @@ public class Program
         // becomes "0a".
         for (int i = 0; i < bytes.Length; i++)
             result += bytes[i].ToString("x2");
-
-        stream.Dispose();
-        hasher.Dispose();
 
         return result;
     }

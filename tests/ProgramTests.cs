@@ -35,6 +35,8 @@ public class ProgramTests : IDisposable
         info.EnvironmentVariables["HOME"]            = root + "/home";
         info.EnvironmentVariables["LOCALAPPDATA"]    = root + "/local";
         info.EnvironmentVariables["XDG_CONFIG_HOME"] = root + "/config";
+        // A Turkish locale upper-cases "i" to a dotted capital I.
+        info.EnvironmentVariables["LC_ALL"]          = "tr_TR.UTF-8";
 
         using (Process process = Process.Start(info))
         {
